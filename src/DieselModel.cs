@@ -541,11 +541,13 @@ namespace DieselModel
             {
                 doc.Load(base_path + unit_path + ".object");
 
-				// Only the first graphics element is used. If there is none, graphicsNode is null
-				// and the loop throws a NullReferenceException, which the XmlException catch does
-				// not handle.
+				// Only the first graphics element is used. A file with none fails to load.
 				XmlNodeList graphics = doc.GetElementsByTagName("graphics");
 				XmlNode graphicsNode = graphics.Item(0);
+				if (graphicsNode == null)
+				{
+					return false;
+				}
 
 				foreach (XmlNode n in graphicsNode.ChildNodes)
 				{

@@ -234,10 +234,12 @@ namespace DieselModel.Tests
         }
 
         [Fact]
-        public void MissingFileOrMalformedXmlFailsToLoad()
+        public void MissingFileMalformedXmlOrNoGraphicsFailsToLoad()
         {
             Unit("<unit><graphics>", ModelFile(false), out bool malformed);
             Assert.False(malformed);
+            Unit("<unit><network/></unit>", ModelFile(false), out bool no_graphics);
+            Assert.False(no_graphics);
 
             string base_path = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
             File.WriteAllText(base_path + "test.object", plain_object);
