@@ -589,35 +589,31 @@ namespace DieselModel
                 case ModelSectionTag.GeometryTag:
                     {
                         section = new GeometryModelSection();
-                        GeometryModelSection g = (GeometryModelSection)section;
-                        g.Parse(br);
+                        section.Parse(br);
                     }
                     break;
                 case ModelSectionTag.TopologyTag:
                     {
                         section = new TopologyModelSection();
-                        TopologyModelSection t = (TopologyModelSection)section;
-                        t.Parse(br);
+                        section.Parse(br);
                     }
                     break;
                 case ModelSectionTag.TopologyIPTag:
                     {
                         section = new TopologyIPModelSection();
-                        TopologyIPModelSection t = (TopologyIPModelSection)section;
-                        t.Parse(br);
+                        section.Parse(br);
                     }
                     break;
                 case ModelSectionTag.PassthroughGPTag:
                     {
                         section = new PassthroughGPModelSection();
-                        PassthroughGPModelSection pgp = (PassthroughGPModelSection)section;
-                        pgp.Parse(br);
+                        section.Parse(br);
                     }
                     break;
                 case ModelSectionTag.ModelDataTag:
                     {
-                        section = new ModelDataModelSection();
-                        ModelDataModelSection mds = (ModelDataModelSection)section;
+                        ModelDataModelSection mds = new ModelDataModelSection();
+                        section = mds;
                         mds.Parse(br);
                         model_data_sections.Add(mds);
                     }
