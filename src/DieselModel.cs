@@ -189,8 +189,8 @@ namespace DieselModel
             Normal = 2,
             UV = 7,
             UnknownA = 15,
-            UnknownB = 20,
-            UnknownC = 21,
+            VertexColor = 20,
+            VertexSpecular = 21,
         }
 
         struct GeometryTypeDef
@@ -283,7 +283,7 @@ namespace DieselModel
                             }
                         }
                         break;
-                    case GeometryType.UnknownB:
+                    case GeometryType.VertexColor:
                         {
                             buffer_items |= 8;
                             CheckLength(br, item_count, 12);
@@ -294,7 +294,7 @@ namespace DieselModel
                             }
                         }
                         break;
-                    case GeometryType.UnknownC:
+                    case GeometryType.VertexSpecular:
                         {
                             buffer_items |= 16;
                             CheckLength(br, item_count, 12);
